@@ -420,7 +420,7 @@ internal static class CompanionCombat
     /// </summary>
     private static float Leash(ZDO zdo, PetRole role, CombatMode mode)
     {
-        if (HomeJobs.Job(zdo) != HomeJobs.None)
+        if (HomeJobs.Job(zdo) != PetRole.None)
         {
             return HomeJobs.Range(zdo) + ChaseMargin;
         }

@@ -212,7 +212,7 @@ namespace BondedCompanion.Care
 
         // The nearest bed this pet can sleep in: one its owner claimed first, otherwise the nearest
         // unclaimed one that nobody else is using.
-        public static CompanionBed FindFree(ZDO pet, Vector3 near, float range, bool sheltered)
+        public static CompanionBed FindFree(ZDO pet, Vector3 near, float range, bool requireRoof = true)
         {
             // The species is the pet's prefab name, the same string beds hold in Species.
             GameObject prefab = ZNetScene.instance.GetPrefab(pet.GetPrefab());
@@ -232,7 +232,7 @@ namespace BondedCompanion.Care
                 float distance = Vector3.Distance(bed.transform.position, near);
                 // Own and unclaimed beds are each measured against the nearest of their own kind.
                 if (claimed != 0 && !mine || distance >= (mine ? ownRange : borrowedRange)) continue;
-                if (sheltered && !bed.IsSheltered()) continue;
+                if (requireRoof && !bed.IsSheltered()) continue;
                 // Checked last because it scans every character.
                 if (bed.IsInUse(pet)) continue;
                 if (mine)

@@ -102,7 +102,7 @@ namespace BondedCompanion.Care
 
       // With nothing active, a new effect is added. If the added effect isn't an SE_Stats, the
       // cast gives null and the duration and strength aren't set.
-      SE_Stats stats = current ?? player.GetSEMan().AddStatusEffect(EffectHash, resetTime: true) as SE_Stats;
+      SE_Stats stats = (current ?? player.GetSEMan().AddStatusEffect(EffectHash, resetTime: true)) as SE_Stats;
       if (stats != null)
       {
         // A renewal never shortens or weakens the comfort. With 400 s left and a new 300 s, the

@@ -55,9 +55,9 @@ namespace BondedCompanion.Care
     /// <returns>Whether the companion is resting on a sheltered bed.</returns>
     public static bool Update(MonsterAI ai, ZDO zdo, float seconds)
     {
-      // No bed is looked for while the companion is injured, under the Free order, or targeting a
+      // No bed is looked for while the companion is injured, under the Follow order, or targeting a
       // creature.
-      CompanionBed bed = zdo.IsInjured() || zdo.Order() == CompanionOrder.Free || ai.m_targetCreature != null
+      CompanionBed bed = zdo.IsInjured() || zdo.Order() == CompanionOrder.Follow || ai.m_targetCreature != null
         ? null
         : CompanionBed.Under(ai.transform.position, Utils.GetPrefabName(ai.gameObject));
 

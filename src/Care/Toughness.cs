@@ -8,6 +8,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using BepInEx.Configuration;
+using BondedCompanion.Companion;
 using BondedCompanion.Roles;
 using UnityEngine;
 

@@ -9,7 +9,7 @@ namespace BondedCompanion.Companion;
 /// <summary>What a companion is called, whether it's named or not.</summary>
 internal static class CompanionText
 {
-    public static string Name(ZDO? zdo, CompanionRecord? record)
+    public static string Name(ZDO? zdo = null, CompanionRecord? record = null)
     {
         // The ZDO is used whenever it is given, even if its name is empty; the record is only used
         // without one.

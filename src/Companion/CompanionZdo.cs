@@ -37,9 +37,9 @@ namespace BondedCompanion.Companion
         /// <summary>
         /// Clear writes the owner back to 0, so a cleared record stops counting as a pet here.
         /// </summary>
-        public static bool IsCompanion(ZDO zdo) => zdo != null && zdo.GetLong(OwnerKey, 0L) != 0L;
+        public static bool IsCompanion(this ZDO zdo) => zdo != null && zdo.GetLong(OwnerKey, 0L) != 0L;
 
-        public static long Owner(ZDO zdo) => zdo.GetLong(OwnerKey, 0L);
+        public static long Owner(this ZDO zdo) => zdo.GetLong(OwnerKey, 0L);
 
         /// <summary>
         /// The character id is split over two long fields, user and id. The id was widened from
@@ -54,7 +54,7 @@ namespace BondedCompanion.Companion
 
         public static string Spawn(ZDO zdo) => zdo.GetString(SpawnKey, "");
 
-        public static CompanionOrder Order(ZDO zdo) => (CompanionOrder)zdo.GetInt(OrderKey, 0);
+        public static CompanionOrder Order(this ZDO zdo) => (CompanionOrder)zdo.GetInt(OrderKey, 0);
 
         /// <summary>
         /// With no guard point stored, the pet's current position is returned, so a caller always
@@ -73,7 +73,7 @@ namespace BondedCompanion.Companion
         /// Only a nonzero value is checked, not whether that time has passed. The pet counts as
         /// injured until the value is set back to 0.
         /// </summary>
-        public static bool IsInjured(ZDO zdo) => zdo != null && zdo.GetLong(InjuredUntilKey, 0L) != 0L;
+        public static bool IsInjured(this ZDO zdo) => zdo != null && zdo.GetLong(InjuredUntilKey, 0L) != 0L;
 
         public static bool IsHome(ZDO zdo) => zdo != null && zdo.GetBool(HomeKey, false);
 
@@ -200,7 +200,7 @@ namespace BondedCompanion.Companion
 
         /// <summary>
         /// Every pet field goes back to its unset value, and combat mode is written explicitly as
-        /// Aggressive.
+        /// Offensive.
         /// </summary>
         public static void Clear(ZDO zdo)
         {
@@ -211,7 +211,7 @@ namespace BondedCompanion.Companion
             zdo.Set(CompanionIdKey, "");
             zdo.Set(SpawnKey, "");
             zdo.Set(OrderKey, 0, false);
-            zdo.Set(CombatModeKey, (int)CombatMode.Aggressive, false);
+            zdo.Set(CombatModeKey, (int)CombatMode.Offensive, false);
             zdo.Set(InjuredUntilKey, 0L);
             zdo.Set(HomeKey, false);
             zdo.Set(BedKey, Vector3.zero);

@@ -133,7 +133,7 @@ namespace BondedCompanion.Companion
                 BondedCompanionPlugin._log.LogInfo("Removing a leftover copy of a pet at home.");
                 // The record is not saved from this copy, so the record's own placed spawn keeps
                 // its data.
-                CompanionSpawner.Despawn(zdo, saveRecord: false);
+                CompanionSpawner.Despawn(zdo, flush: false);
                 return;
             }
 
@@ -189,7 +189,7 @@ namespace BondedCompanion.Companion
                 // The snapshot is taken before despawning, so the record holds the pet's last
                 // state and place.
                 Snapshot(zdo, pet);
-                CompanionSpawner.Despawn(zdo, saveRecord: false);
+                CompanionSpawner.Despawn(zdo, flush: false);
                 removed = true;
             }
 

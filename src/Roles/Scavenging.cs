@@ -88,7 +88,7 @@ namespace BondedCompanion.Roles
         public static bool Steer(BaseAI ai, ZDO zdo, GameObject owner, float dt)
         {
             // Any other role or order clears the fetch and leaves the pet to its normal AI.
-            if (RolePerks.ActiveRole(zdo) != PetRole.Forager || CompanionZdo.Order(zdo) != PetOrder.Follow)
+            if (RolePerks.ActiveRole(zdo) != PetRole.Forager || CompanionZdo.Order(zdo) != CompanionOrder.Follow)
             {
                 Forget(zdo);
                 return false;

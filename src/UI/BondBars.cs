@@ -6,6 +6,7 @@
  * on a later call.
  */
 using BondedCompanion.Behaviour;
+using BondedCompanion.Care;
 using BondedCompanion.Companion;
 using BondedCompanion.Core;
 using HarmonyLib;

@@ -339,7 +339,7 @@ namespace BondedCompanion.UI
                         + Resists(GearPrefabs.ResistanceOf(prefab, 1))
                         + "\n" + Localization.instance.Localize("$bondedcompanion_screen_armour_upgrades",
                             ScreenParts.Whole(GearPrefabs.ArmourOf(prefab, MaxQuality)),
-                            ScreenParts.Whole(GearPrefabs.ResistanceOf(prefab, MaxQuality).fraction * 100f));
+                            ScreenParts.Whole(GearPrefabs.ResistanceOf(prefab, MaxQuality).factor * 100f));
                     break;
 
                 case GearSlot.Charm:

@@ -56,13 +56,13 @@ namespace BondedCompanion.UI
             return label;
         }
 
-        /// <summary>A layout group container; <paramref name="vertical"/> stacks, otherwise lays out on the row.</summary>
-        public static GameObject Group(Transform parent, string name, bool vertical, float spacing,
-            bool box = false, int padding = 0)
+        /// <summary>A layout group container; <paramref name="forceChildren"/> stacks, otherwise lays out on the row.</summary>
+        public static GameObject Group(Transform parent, string name, bool forceChildren = true, float spacing = 0f,
+            bool clip = true, int inset = 0)
         {
             GameObject go = new GameObject(name, typeof(RectTransform));
             go.transform.SetParent(parent, false);
-            if (box)
+            if (clip)
             {
                 Image background = go.AddComponent<Image>();
                 background.color = ScreenParts.Box;
@@ -71,16 +71,16 @@ namespace BondedCompanion.UI
 
             // The group sizes its children. A vertical stack also stretches every child to full
             // width, while a row keeps each child's preferred width and centres it vertically.
-            HorizontalOrVerticalLayoutGroup layout = vertical
+            HorizontalOrVerticalLayoutGroup layout = forceChildren
                 ? (HorizontalOrVerticalLayoutGroup)go.AddComponent<VerticalLayoutGroup>()
                 : go.AddComponent<HorizontalLayoutGroup>();
             layout.spacing = spacing;
-            layout.padding = new RectOffset(padding, padding, padding, padding);
+            layout.padding = new RectOffset(inset, inset, inset, inset);
             layout.childControlWidth = true;
             layout.childControlHeight = true;
-            layout.childForceExpandWidth = vertical;
+            layout.childForceExpandWidth = forceChildren;
             layout.childForceExpandHeight = false;
-            layout.childAlignment = vertical ? TextAnchor.UpperLeft : TextAnchor.MiddleLeft;
+            layout.childAlignment = forceChildren ? TextAnchor.UpperLeft : TextAnchor.MiddleLeft;
             return go;
         }
 
