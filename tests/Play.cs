@@ -46,6 +46,18 @@ internal static class Play
         return string.Join("\n", GameHost.Shown.Skip(before));
     }
 
+    /// <summary>Spawns a creature in front of the player, tames it with the game's console and bonds it through the
+    /// mod's command while looking at it.</summary>
+    public static Character Companion(string species = "Boar")
+    {
+        Say("devcommands");
+        Character creature = GameHost.Spawn(species)[0].GetComponent<Character>();
+        Say("tame");
+        GameHost.LookAt(creature.transform.position + Vector3.up * 0.5f);
+        Say("companion bond");
+        return creature;
+    }
+
     /// <summary>The plugin's log lines.</summary>
     public static IEnumerable<string> Log => Logger.Lines;
 
