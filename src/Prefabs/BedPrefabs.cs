@@ -227,7 +227,7 @@ namespace BondedCompanion.Prefabs
         private static float HalfSize(GameObject prefab)
         {
             // Uses the first BoxCollider in the hierarchy; without one the reach is 0.
-            var box = prefab.GetComponentInChildren<BoxCollider>();
+            var box = prefab.GetComponentInChildren<BoxCollider>(true);
 
             if (box == null)
             {

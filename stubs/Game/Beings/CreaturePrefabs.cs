@@ -1,8 +1,8 @@
 /* Stand-in game content: the creatures the mod names by string (Boar, Wolf, Lox, Asksvin, Moose) and their young
    (Boar_piggy, Wolf_cub, Lox_Calf, Asksvin_hatchling, the AsksvinEgg), made in code as plain template prefabs under an
-   inactive holder: a GameObject with ZNetView, a kinematic Rigidbody, a CapsuleCollider on the "character" layer,
-   ZSyncAnimation, Humanoid (its attacks are item prefabs in m_defaultItems), MonsterAI (its consume list from the
-   item prefabs), Tameable, Procreation (breeding kinds), CharacterDrop, a ragdoll death effect and, for mounts, an
+   inactive holder: a GameObject with ZNetView, a kinematic Rigidbody, a CapsuleCollider on the "character" layer, a
+   SkinnedMeshRenderer the capsule's size, ZSyncAnimation, Humanoid (its attacks are item prefabs in m_defaultItems),
+   MonsterAI (its consume list from the item prefabs), Tameable, Procreation (breeding kinds), CharacterDrop, a ragdoll death effect and, for mounts, an
    inactive "Saddle" child with a Sadle and its attach point. The young
    have MonsterAI and Growup but no Tameable, Procreation or saddle. The numbers are plain values of each creature's kind. */
 using System.Collections.Generic;
@@ -177,6 +177,8 @@ public static class CreaturePrefabs
         capsule.radius = kind.Radius * scale;
         capsule.height = kind.Height * scale;
         capsule.center = new Vector3(0f, kind.Height * scale / 2f, 0f);
+        // The body's mesh, the size of its capsule.
+        go.AddComponent<SkinnedMeshRenderer>().localBounds = new Bounds(capsule.center, new Vector3(capsule.radius * 2f, capsule.height, capsule.radius * 2f));
         go.AddComponent<ZSyncAnimation>();
 
         Humanoid character = go.AddComponent<Humanoid>();

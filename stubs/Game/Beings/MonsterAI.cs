@@ -1,5 +1,6 @@
 /* Stand-in for the game's MonsterAI (see BaseAI.cs): the per-frame step of a creature that hunts, flees while not
-   alerted, eats from its consume list, follows or wanders, and attacks what it targets with its own weapons. */
+   alerted (finding food then, but not walking to it), eats from its consume list, follows or wanders, and attacks
+   what it targets with its own weapons. */
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -47,14 +48,13 @@ public partial class MonsterAI : BaseAI
         RestoreFollowTarget();
         UpdateTarget(humanoid, dt, out bool canHearTarget, out bool canSeeTarget);
 
-        if (m_fleeIfNotAlerted && m_targetCreature != null && !IsAlerted()
-            && Vector3.Distance(m_targetCreature.transform.position, transform.position) - m_targetCreature.GetRadius() < m_fleeRange)
+        if ((!IsAlerted() || m_targetCreature == null) && humanoid != null && UpdateConsumeItem(humanoid, dt)) return true;
+
+        if (ShouldFlee())
         {
             Flee(dt, m_targetCreature.transform.position);
             return true;
         }
-
-        if ((!IsAlerted() || m_targetCreature == null) && humanoid != null && UpdateConsumeItem(humanoid, dt)) return true;
 
         ItemDrop.ItemData weapon = humanoid != null ? SelectBestAttack(humanoid, dt) : null;
         if (m_targetCreature == null || weapon == null || !IsAlerted())
@@ -127,6 +127,10 @@ public partial class MonsterAI : BaseAI
 
     public override Character GetTargetCreature() => m_targetCreature;
 
+    /// <summary>Not alerted, with m_fleeIfNotAlerted set and its target within m_fleeRange: it runs from it.</summary>
+    public bool ShouldFlee() => m_fleeIfNotAlerted && m_targetCreature != null && !IsAlerted()
+        && Vector3.Distance(m_targetCreature.transform.position, transform.position) - m_targetCreature.GetRadius() < m_fleeRange;
+
     /// <summary>Runs straight away from the point.</summary>
     public void Flee(float dt, Vector3 from)
     {
@@ -148,7 +152,8 @@ public partial class MonsterAI : BaseAI
             if (m_tamable != null && !m_tamable.IsHungry()) return false;
             m_consumeTarget = FindClosestConsumableItem(m_consumeSearchRange);
         }
-        if (m_consumeTarget == null) return false;
+        // A creature that flees from its target (m_fleeIfNotAlerted) doesn't walk to the food it found.
+        if (m_consumeTarget == null || ShouldFlee()) return false;
         if (MoveTo(dt, m_consumeTarget.transform.position, m_consumeRange, false))
         {
             LookAt(m_consumeTarget.transform.position);

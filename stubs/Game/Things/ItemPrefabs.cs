@@ -197,8 +197,12 @@ public static class ItemPrefabs
         belt.m_itemData.m_shared.m_equipStatusEffect = Effect("BeltStrength", "$se_megingjord_name", 0f);
         Add(belt);
 
-        // The lox saddle the saddlebags copy.
-        Add(Make("SaddleLox", Type.Misc, 1, 10f));
+        // The saddles that make tames rideable (the lox saddle is also the one the saddlebags copy).
+        foreach (string name in new[] { "SaddleLox", "SaddleAsksvin", "SaddleMoose" }) Add(Make(name, Type.Misc, 1, 10f));
+
+        // The creatures' trophies, which their drop tables name.
+        foreach (string name in new[] { "TrophyBoar", "TrophyWolf", "TrophyLox", "TrophyAsksvin", "TrophyMoose" })
+            Add(Make(name, Type.Trophy, 20, 2f));
 
         // Trinkets: each bursts with its own status effect when its adrenaline is full. (prefab, adrenaline, stamina)
         foreach ((string name, float adrenaline, float stamina) in new[]

@@ -2,7 +2,7 @@
    the local player, the player's id and name (in its ZDO), custom data, messages, attaching (beds, saddles) and
    sleeping, controlling a doodad (a saddle), hovering (what the camera's ray meets within reach) and the per-frame
    input: keys read through ZInput become SetControls (a direct step along the move direction, jump, attack), "Use"
-   interacts with what is hovered. With m_debugMode on, B toggles the no-placement-cost cheat (NoCostCheat). */
+   interacts with what is hovered (or lets go of a ridden mount). With m_debugMode on, B toggles the no-placement-cost cheat (NoCostCheat). */
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -115,33 +115,30 @@ public partial class Player : Humanoid
         {
             if (m_debugMode && ZInput.GetKeyDown(KeyCode.B)) m_noPlacementCost = !m_noPlacementCost;
             PlayerControls();
-            if (ZInput.GetButtonDown("Use") && m_hovering != null) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
+            if (ZInput.GetButtonDown("Use") && m_doodadController != null) StopDoodadControl(); // "Use" gets off a ridden mount
+            else if (ZInput.GetButtonDown("Use") && m_hovering != null) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
         }
         else SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
     }
 
-    /// <summary>The movement keys in the look frame, and the action buttons, handed to SetControls.</summary>
+    /// <summary>The movement keys as the input gives them (x right, z ahead), and the action buttons, handed to SetControls.</summary>
     void PlayerControls()
     {
-        Vector3 forward = m_lookDir; forward.y = 0f;
-        forward = forward.sqrMagnitude > 0.0001f ? forward.normalized : Vector3.forward;
-        Vector3 right = Vector3.Cross(Vector3.up, forward);
         float ahead = (ZInput.GetButton("Forward") ? 1f : 0f) - (ZInput.GetButton("Backward") ? 1f : 0f);
         float side = (ZInput.GetButton("Right") ? 1f : 0f) - (ZInput.GetButton("Left") ? 1f : 0f);
-        if (ZInput.GetButtonDown("AutoRun")) m_autoRun = !m_autoRun;
-        if (ahead != 0f || side != 0f) m_autoRun = m_autoRun && ahead >= 0f;
-        Vector3 movedir = forward * (m_autoRun ? 1f : ahead) + right * side;
+        Vector3 movedir = new Vector3(side, 0f, ahead);
         if (movedir.sqrMagnitude > 1f) movedir.Normalize();
         SetControls(movedir,
             ZInput.GetButtonDown("Attack"), ZInput.GetButton("Attack"),
             ZInput.GetButtonDown("SecondaryAttack"), ZInput.GetButton("SecondaryAttack"),
             ZInput.GetButtonDown("Block"), ZInput.GetButton("Block"),
             ZInput.GetButtonDown("Jump"), ZInput.GetButtonDown("Crouch"),
-            ZInput.GetButton("Run"), m_autoRun);
+            ZInput.GetButton("Run"), ZInput.GetButtonDown("AutoRun"));
     }
 
-    /// <summary>Applies one frame of controls: a controlled doodad gets the movement; otherwise the body moves,
-    /// and moving or jumping gets up from what it is attached to. Jump jumps, attack swings.</summary>
+    /// <summary>Applies one frame of controls: a controlled doodad gets the movement (in input space, with the look
+    /// direction, and autoRun the auto-run key's press); otherwise autoRun toggles auto-running (a back key stops it),
+    /// the body moves, and moving or jumping gets up from what it is attached to. Jump jumps, attack swings.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold,
         bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
@@ -152,12 +149,18 @@ public partial class Player : Humanoid
             else StopDoodadControl();
             movedir = Vector3.zero;
         }
-        else if (m_attached && !m_sleeping && (movedir.sqrMagnitude > 0.01f || jump))
+        else
         {
-            AttachStop();
+            if (autoRun) m_autoRun = !m_autoRun;
+            if (movedir.z < 0f) m_autoRun = false;
+            if (m_autoRun) movedir.z = 1f;
+            if (m_attached && !m_sleeping && (movedir.sqrMagnitude > 0.01f || jump)) AttachStop();
         }
         if (m_attached) movedir = Vector3.zero;
-        m_moveDir = movedir;
+        // The input's x and z turn into the world along the look direction.
+        Vector3 forward = m_lookDir; forward.y = 0f;
+        forward = forward.sqrMagnitude > 0.0001f ? forward.normalized : Vector3.forward;
+        m_moveDir = forward * movedir.z + Vector3.Cross(Vector3.up, forward) * movedir.x;
         m_run = run;
         if (jump && !m_attached) Jump();
         if (attack) StartAttack(null, false);
