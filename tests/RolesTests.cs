@@ -237,6 +237,7 @@ public class RolesTests
     {
         Player player = Play.World();
         Character pet = AtHome(player, "guardian");
+        pet.transform.position = new Vector3(0f, 0f, 6f); // at its post, out of the way of the next spawn
         Play.Say("devcommands"); // off, so that Companion turns it on again
         Character other = Play.Companion();
         Assert.Contains("Boar stays at home now.", Play.Say("companion release"));

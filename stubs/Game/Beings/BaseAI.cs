@@ -42,6 +42,8 @@ public partial class BaseAI : MonoBehaviour
         m_character = GetComponent<Character>();
         m_nview = GetComponent<ZNetView>();
         m_tamable = GetComponent<Tameable>();
+        m_randomMoveUpdateTimer = m_randomMoveInterval;
+        m_randomMoveTarget = transform.position;
         m_animator = GetComponent<ZSyncAnimation>();
         if (m_character != null) m_character.m_baseAI = this;
         if (m_nview == null || !m_nview.IsValid()) return;
