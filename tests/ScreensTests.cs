@@ -61,10 +61,12 @@ public class ScreensTests
     public void PetScreenShowsStatsGearCareAndDietBlocksInputAndEscapeCloses()
     {
         Play.World();
-        Play.Companion();
+        Character pet = Play.Companion();
         Keys(KeyCode.LeftAlt, KeyCode.U);
         Assert.True(ScreenOpen);
         Assert.True(GUIManager.InputBlocked);
+        Keys(KeyCode.U); // while the screen is open the combat key doesn't reach the game
+        Assert.Equal(1, pet.m_nview.GetZDO().GetInt("bondedcompanion_combat_mode", 1));
 
         string shown = Shown(Screen);
         foreach (string part in new[] { "Boar", "Health  10 / 10", "Bond level 0  ·  0 / 25", "Damage  <b>+0%</b>", "Following · Defensive",

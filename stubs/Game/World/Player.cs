@@ -171,7 +171,8 @@ public partial class Player : Humanoid
     public bool TakeInput()
     {
         bool free = !Console.IsVisible() && !TextInput.IsVisible() && !InventoryGui.IsVisible() && !Menu.IsVisible()
-                    && (Chat.instance == null || !Chat.instance.HasFocus()) && !GameCamera.InFreeFly();
+                    && (Chat.instance == null || !Chat.instance.HasFocus()) && !GameCamera.InFreeFly()
+                    && !Jotunn.Managers.GUIManager.InputBlocked; // Jotunn's BlockInput keeps the game from the input
         return free && !IsDead() && !IsTeleporting();
     }
 
