@@ -175,6 +175,19 @@ public class BehaviourTests
     }
 
     [Fact]
+    public void Death_OfAPetAtHomeRemovesItsRosterEntry()
+    {
+        Player player = Play.World("[Injury]\nPermanent Death = Always\n");
+        (Character wolf, _) = AtHome();
+        string id = Zdo(wolf).GetString(Key("bondedcompanion_id"), "");
+        Assert.Contains(id, player.m_customData["bondedcompanion_roster"]);
+        Hit(wolf, null, 5000f);
+        GameHost.Run(0.5f);
+        Assert.Contains(Play.Text("$bondedcompanion_died", "Wolf"), GameHost.Shown);
+        Assert.DoesNotContain(id, player.m_customData["bondedcompanion_roster"]);
+    }
+
+    [Fact]
     public void HomeLife_HoldsItsPostByDayAndGoesToItsBedAtNight()
     {
         Play.World();
