@@ -1,3 +1,0 @@
-/* Stand-in for the game's own classes: types first declared by the skeleton; see the README. */
-using UnityEngine;
-
