@@ -50,12 +50,13 @@ public class BehaviourTests
         EnvMan.instance.m_debugTime = night ? 0f : 0.5f;
     }
 
-    /// <summary>A companion sent home to a bed the player built and claimed 6 m ahead.</summary>
-    static (Character pet, Vector3 bed) AtHome(string species = "Wolf")
+    /// <summary>A companion sent home to a bed the player built and claimed 6 m ahead (before the keepers' first
+    /// round, when not <paramref name="arrived"/>).</summary>
+    static (Character pet, Vector3 bed) AtHome(string species = "Wolf", bool arrived = true)
     {
         Character pet = Play.Companion(species);
         Player player = Player.m_localPlayer;
-        GameHost.Run(3f);   // the keepers start their rounds 3 s after the player arrives
+        if (arrived) GameHost.Run(3f);   // the keepers start their rounds 3 s after the player arrives
         GameHost.LookAt(player.transform.position + new Vector3(0f, 0f, 4f));
         GameObject bed = GameHost.Spawn("bondedcompanion_bed_" + species.ToLowerInvariant())[0];
         bed.transform.position = new Vector3(6f, 0f, 0f);
@@ -185,6 +186,22 @@ public class BehaviourTests
         GameHost.Run(0.5f);
         Assert.Contains(Play.Text("$bondedcompanion_died", "Wolf"), GameHost.Shown);
         Assert.DoesNotContain(id, player.m_customData["bondedcompanion_roster"]);
+    }
+
+    [Fact]
+    public void HomeLife_PetSentHomeOnArrivalStaysTheSameObjectThroughItsOwnersDeath()
+    {
+        Player player = Play.World();
+        (Character wolf, _) = AtHome(arrived: false);
+        string spawn = Zdo(wolf).GetString(Key("bondedcompanion_spawn"), "");
+        GameHost.Run(3.5f);
+        player.SetHealth(0f);
+        GameHost.Run(14f);
+        Assert.False(Player.m_localPlayer == null || Player.m_localPlayer == player);
+        Assert.True(wolf != null);
+        Assert.Equal(spawn, Zdo(wolf).GetString(Key("bondedcompanion_spawn"), ""));
+        Assert.DoesNotContain(Play.Log, line => line.Contains("leftover copy of a pet at home"));
+        Assert.Single(Character.GetAllCharacters(), c => !c.IsPlayer());
     }
 
     [Fact]

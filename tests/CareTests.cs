@@ -234,12 +234,17 @@ public class CareTests
         ZDO zdo = Zdo(boar);
         Assert.Equal(150f, boar.GetMaxHealth(), 3);
 
-        // Bond level 2 and tier 2 food: 150 × 1.1 × 1.2.
+        // Bond level 2 (150 × 1.1) leaves an unhurt boar at full health; then tier 2 food (× 1.2) keeps a hurt
+        // boar's health.
         zdo.Set("bondedcompanion_bond_xp".GetStableHashCode(), 100f);
+        GameHost.Run(1.1f);
+        Assert.Equal(165f, boar.GetMaxHealth(), 2);
+        Assert.Equal(165f, boar.GetHealth(), 2);
+        boar.SetHealth(160f);
         Assert.True(Feed(player, boar, "Carrot"));
         GameHost.Run(1.1f);
         Assert.Equal(198f, boar.GetMaxHealth(), 2);
-        boar.SetHealth(198f);
+        Assert.InRange(boar.GetHealth(), 160f, 197f);
         HitData attack = Hit(10f);
         boar.GetSEMan().ModifyAttack(Skills.SkillType.None, ref attack);
         Assert.Equal(10.3f, attack.m_damage.m_blunt, 3);

@@ -69,6 +69,24 @@ public class SafePatchingTests
     }
 
     [Fact]
+    public void APatchThatMeetsAMissingMemberAtRunTimeTakesOutItsFeatureThenTheMod()
+    {
+        // Only SlowCalls.Timer.Dispose reads Stopwatch.Frequency, reached through IDisposable, so the load-time walk
+        // passes this copy and the patched methods fail in the first frames.
+        WorldWithRenamed("\0Frequency\0", "\0Xrequency\0");
+        Assert.Contains(Play.Log, line => line.Contains("Feature \"Riding\" is off: MissingFieldException"));
+        string[] IdlePatches() => Harmony.GetPatchInfo(AccessTools.Method(typeof(BaseAI), "IdleMovement")).Prefixes
+            .Where(patch => patch.owner == Play.Guid).Select(patch => patch.PatchMethod.DeclaringType.Name).ToArray();
+        Assert.Contains("BaseAI_IdleMovement_RidingPatch", IdlePatches());
+        EngineLoop.Step(0.02f);
+        Assert.Equal(new[] { "BaseAI_IdleMovement_Patch" }, IdlePatches());
+
+        Assert.Contains(Play.Log, line => line.Contains("The mod is off: MissingFieldException"));
+        EngineLoop.Step(0.02f);
+        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), method => Harmony.GetPatchInfo(method).Owners.Contains(Play.Guid));
+    }
+
+    [Fact]
     public void WithLogSlowUpdatesOnASlowFrameLogsAHitch()
     {
         Play.World("[Debug]\nLog Slow Updates = true\n");

@@ -105,7 +105,12 @@ namespace BondedCompanion.Care
         {
             // The 0.001 tolerance keeps float noise from setting max health up again on every
             // tick.
-            if (Mathf.Abs(MaxHealthFactor(character, zdo) - CareZdo.HealthFactor(zdo)) > 0.001f) character.SetupMaxHealth();
+            if (Mathf.Abs(MaxHealthFactor(character, zdo) - CareZdo.HealthFactor(zdo)) <= 0.001f) return;
+            // The game's set-up lowers health to the unscaled max; the health from before is put
+            // back only where it was lowered, never above the new max, so full health stays full.
+            float health = character.GetHealth();
+            character.SetupMaxHealth();
+            if (character.GetHealth() < health) character.SetHealth(Mathf.Min(health, character.GetMaxHealth()));
         }
 
         // Healing on top of the base regeneration, from food, contentment, resting and charms.

@@ -32,18 +32,14 @@ namespace BondedCompanion.Companion
             new System.Collections.Generic.Dictionary<string, ZDOID>();
         /// <summary>
         /// When the player changes, Placed is emptied so ids are never matched against another
-        /// player's objects.
+        /// player's objects. Players are told apart by id, so a respawn keeps the mapping.
         /// </summary>
-        private static Player _player;
+        private static long _playerId;
         private static float _nextSnapshot;
 
         public static void Update(Player player)
         {
-            if (player != _player)
-            {
-                _player = player;
-                Placed.Clear();
-            }
+            ForPlayer(player);
 
             long world = ZNet.instance.GetWorldUID();
             // With _nextSnapshot at 10.0 and Time.time at 10.5, a snapshot runs now and the next
@@ -115,6 +111,7 @@ namespace BondedCompanion.Companion
         /// </remarks>
         public static void OnLoaded(Player player, ZDO zdo)
         {
+            ForPlayer(player);
             string id = CompanionZdo.CompanionId(zdo);
             string spawn = CompanionZdo.Spawn(zdo);
             CompanionRecord pet = PetRoster.Find(player, id);
@@ -154,9 +151,22 @@ namespace BondedCompanion.Companion
         /// <summary>Keeps track of a pet at home.</summary>
         public static void Track(Player player, CompanionRecord record, ZDO zdo)
         {
+            ForPlayer(player);
             // Add replaces any record with the same id and saves the roster.
             PetRoster.Add(player, record);
             Placed[record.Id] = zdo.m_uid;
+        }
+
+        /// <summary>Empties Placed before it is read or written for another player.</summary>
+        private static void ForPlayer(Player player)
+        {
+            if (player.GetPlayerID() == _playerId)
+            {
+                return;
+            }
+
+            _playerId = player.GetPlayerID();
+            Placed.Clear();
         }
 
         public static void Untrack(string id)
