@@ -21,6 +21,10 @@ public class SafePatchingTests
     static bool Patched(Type type, string method) =>
         Harmony.GetPatchInfo(AccessTools.Method(type, method))?.Owners.Contains(Play.Guid) == true;
 
+    /// <summary>The loaded plugin's prefix classes on that game method.</summary>
+    static string[] OwnPrefixes(Type type, string method) => Harmony.GetPatchInfo(AccessTools.Method(type, method)).Prefixes
+        .Where(patch => patch.owner == Play.Guid).Select(patch => patch.PatchMethod.DeclaringType.Name).ToArray();
+
     /// <summary>Boots a copy of the plugin DLL in which the name <paramref name="from"/> reads <paramref name="to"/>
     /// (same length), and starts a world.</summary>
     static void WorldWithRenamed(string from, string to)
@@ -75,11 +79,9 @@ public class SafePatchingTests
         // passes this copy and the patched methods fail in the first frames.
         WorldWithRenamed("\0Frequency\0", "\0Xrequency\0");
         Assert.Contains(Play.Log, line => line.Contains("Feature \"Riding\" is off: MissingFieldException"));
-        string[] IdlePatches() => Harmony.GetPatchInfo(AccessTools.Method(typeof(BaseAI), "IdleMovement")).Prefixes
-            .Where(patch => patch.owner == Play.Guid).Select(patch => patch.PatchMethod.DeclaringType.Name).ToArray();
-        Assert.Contains("BaseAI_IdleMovement_RidingPatch", IdlePatches());
+        Assert.Contains("BaseAI_IdleMovement_RidingPatch", OwnPrefixes(typeof(BaseAI), "IdleMovement"));
         EngineLoop.Step(0.02f);
-        Assert.Equal(new[] { "BaseAI_IdleMovement_Patch" }, IdlePatches());
+        Assert.Equal(new[] { "BaseAI_IdleMovement_Patch" }, OwnPrefixes(typeof(BaseAI), "IdleMovement"));
 
         Assert.Contains(Play.Log, line => line.Contains("The mod is off: MissingFieldException"));
         EngineLoop.Step(0.02f);
@@ -124,9 +126,7 @@ public class SafePatchingTests
     public void AFeatureTurnedOffLeavesTheModsOwnPatchOnTheSameMethod()
     {
         Play.World("[Debug]\nDisabledFeatures = Riding\n");
-        var prefixes = Harmony.GetPatchInfo(AccessTools.Method(typeof(BaseAI), "IdleMovement")).Prefixes
-            .Where(patch => patch.owner == Play.Guid).Select(patch => patch.PatchMethod.DeclaringType.Name);
-        Assert.Equal(new[] { "BaseAI_IdleMovement_Patch" }, prefixes);
+        Assert.Equal(new[] { "BaseAI_IdleMovement_Patch" }, OwnPrefixes(typeof(BaseAI), "IdleMovement"));
         Assert.True(Patched(typeof(InventoryGui), "Update"));
     }
 
