@@ -89,9 +89,20 @@ public class RolesTests
     {
         Player player = Play.World();
         Character pet = Pet(player, "guardian");
+        // What bit the player is fought; once it has gone for no one for 20 s it is no threat, and the healer lets go.
+        Character lox = Wild("Lox", player.transform.position + new Vector3(4f, 0f, 0f));
+        lox.GetComponent<MonsterAI>().enabled = false;
+        HitData hit = new HitData(1f);
+        hit.SetAttacker(lox);
+        player.Damage(hit);
+        GameHost.Run(1f);
+        Assert.Same(lox, pet.GetComponent<MonsterAI>().GetTargetCreature());
+        GameHost.Run(20f);
+        Assert.Null(pet.GetComponent<MonsterAI>().GetTargetCreature());
+
         Character wild = Wild("Boar", new Vector3(30f, 0f, 30f));
         float mine = player.GetHealth(), its = pet.GetHealth();
-        HitData hit = new HitData(40f);
+        hit = new HitData(40f);
         hit.SetAttacker(wild);
         player.Damage(hit);
         Assert.Equal(mine - 36f, player.GetHealth(), 3);
@@ -122,6 +133,13 @@ public class RolesTests
         GameHost.Spawn("Pickable_Flax_Wild")[0].transform.position = pet.transform.position + new Vector3(4f, 0f, 0f);
         GameHost.Run(3f);
         Assert.Equal(1, Shown("Boar's pouch is full."));
+
+        // Room for one flax but not the plant's two: it is left alone and the pouch is said to be full.
+        PouchOf(pet).RemoveItem("$item_wood", wood.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize);
+        GameObject flax = ObjectDB.instance.GetItemPrefab("Flax");
+        PouchOf(pet).AddItem(flax, flax.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize - 1);
+        GameHost.Run(3f);
+        Assert.Equal(2, Shown("Boar's pouch is full."));
     }
 
     // Job 5: a scout pins wild creatures (dots, trophies from bond 5) and warns of a new creature after its owner.
@@ -169,10 +187,13 @@ public class RolesTests
 
         GameHost.Logout();
         player = GameHost.StartWorld();
-        GameHost.Run(3.5f);
+        GameHost.Run(4.6f);
+        // Moved in through the live pouch after it came back from the record.
+        PouchOf(Character.GetAllCharacters().Single(c => c.IsTamed())).AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 3);
+        GameHost.Run(0.2f);
         Play.Say("companion release");
         Play.Say("companion release");
-        Assert.Equal(7, player.GetInventory().CountItems("$item_wood"));
+        Assert.Equal(10, player.GetInventory().CountItems("$item_wood"));
     }
 
     /// <summary>A pet of the role sent home to a claimed Boar bed 6 m ahead (its home).</summary>

@@ -140,10 +140,14 @@ public class TamingTests
     {
         Player player = Play.World();
         Character mother = Play.Companion("Asksvin");
+        // An older, untagged egg already lies by the mother; the new one is the one tagged.
+        GameObject older = GameHost.Spawn("AsksvinEgg")[0];
+        older.transform.position = mother.transform.position;
         Zdo(mother).Set(ZDOVars.s_pregnant, ZNet.instance.GetTime().Ticks - TimeSpan.FromSeconds(120).Ticks);
         mother.GetComponent<Procreation>().Procreate();
-        EggGrow egg = ItemDrop.s_instances.Single(d => d != null && d.GetComponent<EggGrow>() != null).GetComponent<EggGrow>();
+        EggGrow egg = ItemDrop.s_instances.Single(d => d != null && d.GetComponent<EggGrow>() != null && d.gameObject != older).GetComponent<EggGrow>();
         Assert.Equal(player.GetPlayerID(), Zdo(egg).GetLong(BornTo));
+        Assert.Equal(0L, Zdo(older.transform).GetLong(BornTo));
 
         egg.GrowUpdate();
         ZNet.instance.m_netTime += egg.m_growTime + 1f;

@@ -285,6 +285,8 @@ internal static class CompanionCombat
             {
                 return current;
             }
+
+            current = null;
         }
 
         // What hit it is the fight to finish, whatever else is within earshot.

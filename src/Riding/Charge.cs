@@ -89,10 +89,11 @@ namespace BondedCompanion.Riding
                 case Character character:
                     // Any character other than the mount itself that BaseAI counts as its enemy.
                     return character != mount && BaseAI.IsEnemy(mount, character);
-                case WearNTear wnt:
+                case Component other:
                 {
-                    var piece = wnt.GetComponent<Piece>();
-                    // Destructible structures are hit unless they are a piece placed by a player.
+                    var piece = other.GetComponent<Piece>();
+                    // Structures, trees, rocks and other destructibles are hit unless they are a
+                    // piece placed by a player.
                     return piece == null || !piece.IsPlacedByPlayer();
                 }
                 default:

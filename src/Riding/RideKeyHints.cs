@@ -170,7 +170,9 @@ namespace BondedCompanion.Riding
                 // auto-walking.
                 var label = hint.Label(mount);
 
-                if (label != hint.ShownLabel)
+                // A row built shown is hidden on the first frame even when its label is null from the
+                // start.
+                if (label != hint.ShownLabel || hint.Row.activeSelf != (label != null))
                 {
                     hint.ShownLabel = label;
 
@@ -323,7 +325,7 @@ namespace BondedCompanion.Riding
             foreach (var hint in Hints)
             {
                 // Cleared so the first AfterUpdateHints writes the real text; ShownLabel is null,
-                // so every row is written on that frame.
+                // so every row is written, or hidden, on that frame.
                 hint.LabelText.text = "";
             }
 

@@ -348,16 +348,16 @@ namespace BondedCompanion.Roles
                 return null;
             }
 
-            // The byte-array form is read first; the base64 string under the same key is a
-            // fallback for data kept as text.
-            byte[] direct = zdo.GetByteArray(ZDOVars.s_items, null);
-            if (direct != null && direct.Length > 0)
+            // The base64 string under the same key is read first: the live container saves as text,
+            // and SetData blanks it, so a string that is there is newer than the byte-array form.
+            string saved = zdo.GetString(ZDOVars.s_items, "");
+            if (saved.Length > 0)
             {
-                return direct;
+                return new ZPackage(saved).GetArray();
             }
 
-            string saved = zdo.GetString(ZDOVars.s_items, "");
-            return saved.Length > 0 ? new ZPackage(saved).GetArray() : null;
+            byte[] direct = zdo.GetByteArray(ZDOVars.s_items, null);
+            return direct != null && direct.Length > 0 ? direct : null;
         }
 
         private static void SetData(ZDO zdo, Inventory inventory)

@@ -136,7 +136,7 @@ namespace BondedCompanion.Roles
                                      || Vector3.Distance(centre, pet.transform.position) > leash)
             {
                 // The plain null check and Unity's bool check together skip a destroyed pickable;
-                // only a timeout puts a target in Ignored, not a pick or a leash break.
+                // a timeout puts a target in Ignored here, a pick or a leash break does not.
                 if (fetch.Target != null && fetch.Target && Time.time - fetch.Since > GiveUpSeconds)
                 {
                     Ignored[fetch.Target] = Time.time + IgnoreSeconds;
@@ -279,9 +279,17 @@ namespace BondedCompanion.Roles
             // Unscaled pickables give the raw m_amount; otherwise the amount is the larger of
             // m_minAmountScaled and the game's scaled amount, e.g. a minimum of 1 and a scaled 0
             // give 1. If that doesn't fit in the pouch, nothing is taken and the pickable stays
-            // unpicked.
+            // unpicked and ignored.
             if (!Pouch.Add(pet, pickable.m_itemPrefab, amount))
             {
+                // Left alone for a while, so the next search passes it over, and the full pouch is
+                // said once, as Find does.
+                Ignored[pickable] = Time.time + IgnoreSeconds;
+                if (ToldFull.Add(pet.GetZDOID()))
+                {
+                    Tell(pet, "$bondedcompanion_pouch_full");
+                }
+
                 return;
             }
 

@@ -73,11 +73,13 @@ namespace BondedCompanion.Taming
                 return;
             }
 
-            foreach (ItemDrop drop in ItemDrop.s_instances)
+            // Newest first, so an older untagged egg nearby is passed over for the one just laid.
+            for (int i = ItemDrop.s_instances.Count - 1; i >= 0; i--)
             {
+                ItemDrop drop = ItemDrop.s_instances[i];
                 ZNetView view = drop != null ? drop.m_nview : null;
                 // The egg must be owned here, have an EggGrow, carry no tag yet and lie within
-                // BirthRange; the first match is tagged.
+                // BirthRange; the newest match is tagged.
                 if (view != null && view.IsValid() && view.IsOwner()
                     && drop.GetComponent<EggGrow>() != null
                     && view.GetZDO().GetLong(BornToKey, 0L) == 0

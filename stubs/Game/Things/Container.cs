@@ -1,6 +1,6 @@
 /* Stand-in for the game's Container (a chest, or any object holding an inventory kept on its ZDO) and for Vagon
-   (the cart, only as the type a container may belong to). The inventory is saved to the ZDO's items entry as a
-   byte array whenever it changes, and read back when that entry changes. */
+   (the cart, only as the type a container may belong to). The inventory is saved to the ZDO's items entry as base64
+   text whenever it changes, and read back when that entry changes. */
 using UnityEngine;
 
 public partial class Container : MonoBehaviour, Hoverable, Interactable
@@ -52,20 +52,19 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         Save();
     }
 
-    /// <summary>Writes the inventory to the ZDO (as bytes; the text form is blanked).</summary>
+    /// <summary>Writes the inventory to the ZDO as base64 text; a byte form there is left as it is.</summary>
     public void Save()
     {
         if (m_nview == null || !m_nview.IsValid() || m_inventory == null) return;
         ZPackage pkg = new ZPackage();
         m_inventory.Save(pkg);
         ZDO zdo = m_nview.GetZDO();
-        zdo.Set(ZDOVars.s_items, pkg.GetArray());
-        zdo.Set(ZDOVars.s_items, "");
+        zdo.Set(ZDOVars.s_items, pkg.GetBase64());
         m_lastBytes = zdo.GetByteArray(ZDOVars.s_items, null);
         m_lastText = zdo.GetString(ZDOVars.s_items, "");
     }
 
-    /// <summary>Reads the inventory from the ZDO: the byte form first, the base64 text form otherwise.</summary>
+    /// <summary>Reads the inventory from the ZDO: the base64 text form first, the byte form otherwise.</summary>
     public void Load()
     {
         if (m_nview == null || !m_nview.IsValid() || m_inventory == null) return;
@@ -74,7 +73,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         string text = zdo.GetString(ZDOVars.s_items, "");
         m_lastBytes = bytes;
         m_lastText = text;
-        ZPackage pkg = bytes != null && bytes.Length > 0 ? new ZPackage(bytes) : text.Length > 0 ? new ZPackage(text) : null;
+        ZPackage pkg = text.Length > 0 ? new ZPackage(text) : bytes != null && bytes.Length > 0 ? new ZPackage(bytes) : null;
         m_loading = true;
         try
         {
