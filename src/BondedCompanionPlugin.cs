@@ -12,6 +12,7 @@ using BondedCompanion.Behaviour;
 using BondedCompanion.Care;
 using BondedCompanion.Commands;
 using BondedCompanion.Companion;
+using BondedCompanion.Gear;
 using BondedCompanion.Prefabs;
 using BondedCompanion.Core;
 using BondedCompanion.MainMenu;
@@ -67,9 +68,9 @@ namespace BondedCompanion
             Bond.BindConfig(Config);
             Toughness.BindConfig(Config);
             RolePerks.BindConfig(Config);
-            global::BondedCompanion.Roles.Pouch.BindConfig(Config);
-            global::BondedCompanion.Roles.HomeJobs.BindConfig(Config);
-            global::BondedCompanion.Gear.PetCharms.BindConfig(Config);
+            Pouch.BindConfig(Config);
+            HomeJobs.BindConfig(Config);
+            PetCharms.BindConfig(Config);
 
             Translations.Load();
 

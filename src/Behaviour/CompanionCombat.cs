@@ -231,10 +231,10 @@ internal static class CompanionCombat
         var role = RolePerks.ActiveRole(zdo);
         var mode = CompanionZdo.Combat(zdo);
         var mounted = state.StandPoint != null;
-        var leash = mounted ? MountedRange : float.MaxValue;
+        var mountedLeash = mounted ? MountedRange : float.MaxValue;
         // Example: a mounted hunter gets min(12, 40) = 12; an unmounted defensive default gets
         // min(MaxValue, 25) = 25.
-        var cap = Mathf.Min(leash, Leash(zdo, role, mode));
+        var cap = Mathf.Min(mountedLeash, Leash(zdo, role, mode));
 
         var target = state.Target;
         if (target != null && !StillWorthFighting(ai, state, target, anchor, cap, dt))
@@ -248,7 +248,7 @@ internal static class CompanionCombat
         if (Time.time >= state.NextChoose || target == null)
         {
             state.NextChoose = Time.time + ChooseInterval;
-            var picked = Choose(ai, zdo, state, target, anchor, role, mode, cap, leash);
+            var picked = Choose(ai, zdo, state, target, anchor, role, mode, cap, mountedLeash);
             // A new target restarts the lost timer and path tracking, so the old target's history
             // is not carried over.
             if (picked != target)
@@ -263,12 +263,8 @@ internal static class CompanionCombat
         return target;
     }
 
-    /// <summary>
-    /// Target passes its combined cap as leash and its mounted leash as cap. Here, leash is the
-    /// tighter of the two, and cap is MountedRange while ridden or float.MaxValue otherwise.
-    /// </summary>
     private static Character Choose(MonsterAI ai, ZDO zdo, State state, Character current, Vector3 anchor, PetRole role,
-        CombatMode mode, float leash, float cap)
+        CombatMode mode, float cap, float mountedLeash)
     {
         // A home job target outranks any fight.
         var work = HomeJobs.JobTarget(ai, zdo, current);
@@ -293,7 +289,7 @@ internal static class CompanionCombat
         var attacker = CombatModes.AttackerOf(zdo);
         // The attacker is taken whatever the mode, even passive, as long as it is usable within
         // the leash.
-        if (attacker != null && Usable(ai, state, attacker, anchor, leash))
+        if (attacker != null && Usable(ai, state, attacker, anchor, cap))
         {
             return attacker;
         }
@@ -306,7 +302,7 @@ internal static class CompanionCombat
         }
 
         // Current threats come next; a defensive one, or one that already has a target, stops here.
-        var watch = Nearest(ai, state, CombatModes.CurrentThreats(), anchor, leash, _ => true);
+        var watch = Nearest(ai, state, CombatModes.CurrentThreats(), anchor, cap, _ => true);
         if (watch != null || mode == CombatMode.Defensive || current != null)
         {
             return watch ?? current;
@@ -321,7 +317,7 @@ internal static class CompanionCombat
         // The last step scans every character within the smaller of the engage range and the
         // mounted leash. It keeps only what it can sense and, for roles other than hunter, what
         // Seeks allows.
-        return Nearest(ai, state, Character.GetAllCharacters(), anchor, Mathf.Min(cap, engage), other =>
+        return Nearest(ai, state, Character.GetAllCharacters(), anchor, Mathf.Min(mountedLeash, engage), other =>
             ai.CanSenseTarget(other) && (role == PetRole.Hunter || Seeks(other)));
     }
 
@@ -367,8 +363,8 @@ internal static class CompanionCombat
         {
             // Calm or hungry taming states leave the creature alone; any other state, or one with
             // no Tameable, may be fought.
-            var state2 = TameProgress.StateOf(tameable);
-            if (state2 == TameProgress.State.Calm || state2 == TameProgress.State.Hungry)
+            var tameState = TameProgress.StateOf(tameable);
+            if (tameState == TameProgress.State.Calm || tameState == TameProgress.State.Hungry)
             {
                 return false;
             }

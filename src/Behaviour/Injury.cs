@@ -148,7 +148,7 @@ internal static class Injury
         Pouch.Empty(zdo, null, character.transform.position + Vector3.up);
 
         // Every client hears of it; only the owner's acts on it.
-        ZRoutedRpc.instance.InvokeRoutedRPC(0L, DiedRpc, CompanionZdo.Owner(zdo), CompanionZdo.CompanionId(zdo), CompanionText.Name(zdo));
+        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, DiedRpc, CompanionZdo.Owner(zdo), CompanionZdo.CompanionId(zdo), CompanionText.Name(zdo));
     }
 
     /// <summary>The routed half of <see cref="OnDeath"/>, on the owner's client.</summary>
@@ -213,12 +213,12 @@ internal static class Injury
         // The mark is cleared first, so the companion is no longer injured even if its health
         // already exceeds the share.
         CompanionZdo.SetInjuredUntil(zdo, 0);
-        var share = character.GetMaxHealth() * healthShare;
+        var floor = character.GetMaxHealth() * healthShare;
         // Health is only raised, never lowered. With a max of 200 and a share of 0.25 the floor is
         // 50, and a companion already at 80 keeps 80.
-        if (character.GetHealth() < share)
+        if (character.GetHealth() < floor)
         {
-            character.SetHealth(share);
+            character.SetHealth(floor);
         }
     }
 }

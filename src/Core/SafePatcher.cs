@@ -202,14 +202,14 @@ internal static class SafePatcher
         var toVisit = new Stack<MethodBase>();
         // Collects the patch class and every type nested in it, because Outermost maps each of
         // them back to the patch class.
-        foreach (var group in AccessTools.GetTypesFromAssembly(OurAssembly)
+        foreach (var nested in AccessTools.GetTypesFromAssembly(OurAssembly)
                      .Where(t => Outermost(t) == type))
         {
-            foreach (MethodBase method in group.GetMethods(AccessTools.allDeclared))
+            foreach (MethodBase method in nested.GetMethods(AccessTools.allDeclared))
             {
                 toVisit.Push(method);
             }
-            foreach (MethodBase constructor in group.GetConstructors(AccessTools.allDeclared))
+            foreach (MethodBase constructor in nested.GetConstructors(AccessTools.allDeclared))
             {
                 toVisit.Push(constructor);
             }
@@ -480,9 +480,9 @@ internal static class SafePatcher
     {
         var owners = new HashSet<string>();
         core = false;
-        var show = false;
+        var inOurCode = false;
         // Frames come innermost first, so the first frame of this assembly whose outer type is a
-        // patch class decides; helper frames only set show.
+        // patch class decides; helper frames only set inOurCode.
         foreach (var frame in new StackTrace(exception).GetFrames() ?? [])
         {
             var type = Outermost(frame.GetMethod()?.DeclaringType);
@@ -490,7 +490,7 @@ internal static class SafePatcher
             {
                 continue;
             }
-            show = true;
+            inOurCode = true;
             if (Owners.TryGetValue(type, out var owner))
             {
                 core = owner == null;
@@ -501,7 +501,7 @@ internal static class SafePatcher
                 return owners;
             }
         }
-        if (!show)
+        if (!inOurCode)
         {
             return owners;
         }
