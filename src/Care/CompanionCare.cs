@@ -43,7 +43,7 @@ namespace BondedCompanion.Care
             if (elapsed < TickInterval) return;
             LastTick[zdo.m_uid] = now;
             // A hitch counts for at most five seconds.
-            elapsed = Mathf.Min(elapsed, RestingRegen);
+            elapsed = Mathf.Min(elapsed, 5f);
 
             // Where the home area pauses time, the timers are held.
             if (HomeBubbleCompat.PausesTimersAt(ai.transform.position)) HoldTimers(zdo, elapsed);

@@ -55,7 +55,7 @@ namespace BondedCompanion.Care
         public static void BindConfig(ConfigFile config)
         {
             // Marks every diet entry as admin-only for the configuration manager.
-            ConfigurationManagerAttributes nobody = new ConfigurationManagerAttributes { IsAdminOnly = true };
+            ConfigurationManagerAttributes admin = new ConfigurationManagerAttributes { IsAdminOnly = true };
 
             foreach (KeyValuePair<string, string> pair in Defaults)
             {
@@ -66,7 +66,7 @@ namespace BondedCompanion.Care
                     new ConfigDescription(
                         $"What a {pair.Key.ToLowerInvariant()} companion eats: food prefab names with a tier from 1 (everyday) to 3 (best), separated by commas. Better food keeps it well fed for longer and makes it stronger. (Synced with server)",
                         null,
-                        nobody));
+                        admin));
                 // Compared as exact text, so any edit, even an extra space, keeps the user's
                 // value.
                 if (OldDefaults.TryGetValue(pair.Key, out string previous) && entry.Value == previous)
@@ -108,8 +108,8 @@ namespace BondedCompanion.Care
         {
             // Matched by drop prefab name; an item without one matches no diet entry and falls
             // back to the consume list.
-            string text = item.m_dropPrefab != null ? item.m_dropPrefab.name : "";
-            if (Tier(species, text) > 0) return true;
+            string dropName = item.m_dropPrefab != null ? item.m_dropPrefab.name : "";
+            if (Tier(species, dropName) > 0) return true;
 
             foreach (ItemDrop consumable in ai.m_consumeItems ?? new List<ItemDrop>())
             {
@@ -161,9 +161,9 @@ namespace BondedCompanion.Care
                 return cached.foods;
 
             Dictionary<string, int> foods = new Dictionary<string, int>();
-            foreach (string entry1 in text.Split(','))
+            foreach (string piece in text.Split(','))
             {
-                string[] parts = entry1.Split(':');
+                string[] parts = piece.Split(':');
                 string food = parts[0].Trim().ToLowerInvariant();
                 if (food.Length == 0) continue;
                 // Example: "Carrot:2" gives carrot 2, "Bread:7" is clamped to 3, "Salad" or

@@ -110,7 +110,7 @@ namespace BondedCompanion.Care
         Injury.HealFromFood(character, zdo);
 
       // Every meal earns 2 XP per tier, so tier 3 gives 6, even when the tier wasn't replaced.
-      Bond.AddXp(zdo, 2f * tier);
+      Bond.AddXp(zdo, Bond.FeedXpPerTier * tier);
     }
 
     /// <summary>Tries to feed a hovering item to a companion; true when it ate.</summary>

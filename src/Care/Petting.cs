@@ -115,7 +115,7 @@ namespace BondedCompanion.Care
       // The companion's content time uses the new duration only, not the possibly longer one kept
       // on the player.
       CareZdo.SetContentUntil(zdo, CareZdo.Until(seconds));
-      Bond.AddXp(zdo, 3f);
+      Bond.AddXp(zdo, Bond.PetXp);
     }
 
     // Inside a home bubble that pauses timers, the comfort doesn't run down.

@@ -90,7 +90,7 @@ namespace BondedCompanion.Care
       int comfort = SE_Rested.CalculateComfortLevel(true, bed.transform.position);
       float minutes = _baseMinutes.Value + comfort * _minutesPerComfort.Value;
 
-      if (!CareZdo.IsRested(zdo)) Bond.AddXp(zdo, 5f);   // starting the rest is the care; renewing it isn't
+      if (!CareZdo.IsRested(zdo)) Bond.AddXp(zdo, Bond.RestXp);   // starting the rest is the care; renewing it isn't
       CareZdo.SetRestedUntil(zdo, CareZdo.Until(minutes * 60f));
     }
   }

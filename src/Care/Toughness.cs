@@ -60,7 +60,7 @@ namespace BondedCompanion.Care
     /// 100 percent times 60 seconds, divided by the percent healed per minute. At 5 percent, that's
     /// 1200 seconds. The 0.1 floor keeps the division finite.
     /// </summary>
-    public static float FullHealSeconds(ZDO zdo) => 6000f / Mathf.Max(0.1f, (float)_healing.At(zdo));
+    public static float FullHealSeconds(ZDO zdo) => 6000f / Mathf.Max(0.1f, _healing.At(zdo));
 
     // Resetting the backstab time keeps attackers from backstabbing a companion;
     // a companion hit while staggering takes half the damage.

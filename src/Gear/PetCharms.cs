@@ -80,15 +80,15 @@ namespace BondedCompanion.Gear
         // trinket is full it's emptied and the burst fires.
         public static void AddAdrenaline(Character pet, float amount)
         {
-            var registration = pet.m_nview;
+            var nview = pet.m_nview;
             // Only the owning machine adds to the counter, so two machines never write it at once.
             // Zero and negative amounts are ignored.
-            if (registration == null || !registration.IsValid() || !registration.IsOwner() || amount <= 0f)
+            if (nview == null || !nview.IsValid() || !nview.IsOwner() || amount <= 0f)
             {
                 return;
             }
 
-            var zdo = registration.GetZDO();
+            var zdo = nview.GetZDO();
             var trinket = CompanionZdo.IsCompanion(zdo) ? Trinket(zdo) : null;
             if (trinket is null)
             {

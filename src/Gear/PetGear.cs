@@ -157,15 +157,15 @@ namespace BondedCompanion.Gear
         // back what was in that slot: true when the item was handled.
         public static bool Equip(Tameable tameable, Humanoid user, ItemDrop.ItemData item)
         {
-            var registration = tameable.m_nview;
+            var nview = tameable.m_nview;
             var prefab = item?.m_dropPrefab != null ? item.m_dropPrefab.name : "";
             // Only the local player's own equip request is handled; anything else returns false
             // and is left to the game.
-            if (!(user is Player player) || player != Player.m_localPlayer || registration == null || !registration.IsValid() || !TrySlot(prefab, out var slot))
+            if (!(user is Player player) || player != Player.m_localPlayer || nview == null || !nview.IsValid() || !TrySlot(prefab, out var slot))
             {
                 return false;
             }
-            var zdo = registration.GetZDO();
+            var zdo = nview.GetZDO();
             // The pet has to be a companion, and its recorded owner has to be this player.
             if (!CompanionZdo.IsCompanion(zdo) || CompanionZdo.Owner(zdo) != player.GetPlayerID())
             {
@@ -185,13 +185,13 @@ namespace BondedCompanion.Gear
 
             // Only the object that owns the pet writes, the same rule as the
             // companion's other writes, so everyone's view is the same.
-            registration.ClaimOwnership();
+            nview.ClaimOwnership();
             // The old item and its quality are read before Set overwrites them.
             var worn = Get(zdo, slot);
-            var qualification = Quality(zdo, slot);
+            var quality = Quality(zdo, slot);
             Set(zdo, slot, prefab, item.m_quality);
             // An empty slot gives nothing back, because Item returns null for an empty name.
-            Give(player, worn, qualification);
+            Give(player, worn, quality);
             player.Message(MessageHud.MessageType.Center, Localization.instance.Localize("$bondedcompanion_gear_on", CompanionText.Name(zdo, null), item.m_shared.m_name));
             return true;
         }
@@ -209,9 +209,9 @@ namespace BondedCompanion.Gear
             // Only the object that owns the pet writes, the same rule as Equip.
             CompanionKeeper.TakeOwnership(zdo);
             // Read before Set resets the slot's quality to 1.
-            var qualification = Quality(zdo, slot);
+            var quality = Quality(zdo, slot);
             Set(zdo, slot, "", 1);
-            Give(player, prefab, qualification);
+            Give(player, prefab, quality);
         }
 
         public static void UnequipAll(Player player, ZDO zdo)
@@ -249,10 +249,10 @@ namespace BondedCompanion.Gear
                 // "CharmQuality" as "3". At quality 1 the quality entry is left out, and Load
                 // reads a missing one as 1.
                 gear[slot.ToString()] = prefab;
-                var qualification = Quality(zdo, slot);
-                if (qualification > 1)
+                var quality = Quality(zdo, slot);
+                if (quality > 1)
                 {
-                    gear[slot + QualitySuffix] = qualification.ToString(CultureInfo.InvariantCulture);
+                    gear[slot + QualitySuffix] = quality.ToString(CultureInfo.InvariantCulture);
                 }
             }
 
@@ -273,8 +273,8 @@ namespace BondedCompanion.Gear
                 // dictionary, leaves it empty.
                 var prefab = gear is not null && gear.TryGetValue(slot.ToString(), out var worn) ? worn : "";
                 // A quality that is missing or doesn't parse becomes 1.
-                var qualification = gear is not null && gear.TryGetValue(slot + QualitySuffix, out var quality) && int.TryParse(quality, NumberStyles.Integer, CultureInfo.InvariantCulture, out var got) ? got : 1;
-                Set(zdo, slot, prefab, qualification);
+                var quality = gear is not null && gear.TryGetValue(slot + QualitySuffix, out var qualityText) && int.TryParse(qualityText, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed) ? parsed : 1;
+                Set(zdo, slot, prefab, quality);
             }
             // Without a saved brightness, the ZDO keeps whatever value it already had.
             if (gear is not null && gear.TryGetValue(BrightnessName, out var brightness) && int.TryParse(brightness, NumberStyles.Integer, CultureInfo.InvariantCulture, out var state))
