@@ -339,7 +339,7 @@ internal static class CompanionKeeper
     {
         // A companion that was left guarding returns to its guard point only in the world where
         // that point was set; otherwise it appears behind the player.
-        bool here = record.Order != 0 && record.GuardWorld == ZNet.instance.GetWorldUID();
+        bool here = record.Order != (int)CompanionOrder.Follow && record.GuardWorld == ZNet.instance.GetWorldUID();
         GameObject? prefab = ZNetScene.instance.GetPrefab(record.Prefab);
         // The prefab's capsule gives the size for the free-spot search, since no body exists yet.
         Vector3 at = here ? record.GuardPosition : ArrivalSpot(player, prefab);

@@ -36,7 +36,7 @@ internal sealed class CompanionRecord
     /// Zero is the follow order, as CompanionSpawner reads it.
     /// </summary>
     public int Order;
-    public int Combat = 1;
+    public int Combat = (int)CombatMode.Defensive;
     public float[] GuardPoint = new float[3];
     public long GuardWorld;
     public float InjuredSeconds;

@@ -38,7 +38,7 @@ internal static class CompanionSpawner
         record.Combat = (int)CompanionZdo.Combat(zdo);
         // The guard point and its world are only updated for orders other than follow; for follow,
         // the earlier values are kept.
-        if (record.Order != 0/* Follow */)
+        if (record.Order != (int)CompanionOrder.Follow)
         {
             record.GuardPosition = CompanionZdo.GuardPoint(zdo);
             record.GuardWorld = ZNet.instance.GetWorldUID();
@@ -92,7 +92,7 @@ internal static class CompanionSpawner
         bool here = record.GuardWorld == ZNet.instance.GetWorldUID();
         // In another world the order falls back to 0, follow, and the guard point becomes the
         // spawn position.
-        CompanionOrder order = (CompanionOrder)(here ? record.Order : 0);
+        CompanionOrder order = (CompanionOrder)(here ? record.Order : (int)CompanionOrder.Follow);
         CompanionZdo.SetOrder(zdo, order, here ? record.GuardPosition : position);
         PetGear.Load(zdo, record.Gear);
         Pouch.Load(zdo, record.Pouch);

@@ -54,7 +54,7 @@ namespace BondedCompanion.Companion
 
         public static string Spawn(ZDO zdo) => zdo.GetString(SpawnKey, "");
 
-        public static CompanionOrder Order(this ZDO zdo) => (CompanionOrder)zdo.GetInt(OrderKey, 0);
+        public static CompanionOrder Order(this ZDO zdo) => (CompanionOrder)zdo.GetInt(OrderKey, (int)CompanionOrder.Follow);
 
         /// <summary>
         /// With no guard point stored, the pet's current position is returned, so a caller always
@@ -65,7 +65,7 @@ namespace BondedCompanion.Companion
         /// <summary>
         /// An unset mode reads as 1.
         /// </summary>
-        public static CombatMode Combat(ZDO zdo) => (CombatMode)zdo.GetInt(CombatModeKey, 1);
+        public static CombatMode Combat(ZDO zdo) => (CombatMode)zdo.GetInt(CombatModeKey, (int)CombatMode.Defensive);
 
         public static long InjuredUntil(ZDO zdo) => zdo.GetLong(InjuredUntilKey, 0L);
 
@@ -210,7 +210,7 @@ namespace BondedCompanion.Companion
             zdo.Set(OwnerNameKey, "");
             zdo.Set(CompanionIdKey, "");
             zdo.Set(SpawnKey, "");
-            zdo.Set(OrderKey, 0, false);
+            zdo.Set(OrderKey, (int)CompanionOrder.Follow, false);
             zdo.Set(CombatModeKey, (int)CombatMode.Offensive, false);
             zdo.Set(InjuredUntilKey, 0L);
             zdo.Set(HomeKey, false);

@@ -28,8 +28,8 @@ namespace BondedCompanion.Companion
         /// Pet id to the object last spawned or recognised for it. Find drops entries that no
         /// longer match.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, ZDOID> Placed =
-            new System.Collections.Generic.Dictionary<string, ZDOID>();
+        private static readonly Dictionary<string, ZDOID> Placed =
+            new Dictionary<string, ZDOID>();
         /// <summary>
         /// When the player changes, Placed is emptied so ids are never matched against another
         /// player's objects. Players are told apart by id, so a respawn keeps the mapping.
