@@ -86,9 +86,9 @@ namespace BondedCompanion.Prefabs
                 prefab.transform.localScale = Vector3.one * bed.Scale;
                 Dye(prefab, bed.Colour);
 
-                var rug = prefab.AddComponent<CompanionBed>();
-                rug.Species = bed.Species;
-                rug.HalfSize = HalfSize(prefab);
+                var companionBed = prefab.AddComponent<CompanionBed>();
+                companionBed.Species = bed.Species;
+                companionBed.HalfSize = HalfSize(prefab);
 
                 PieceManager.Instance.AddPiece(customPiece);
             }
@@ -106,7 +106,7 @@ namespace BondedCompanion.Prefabs
 
             // Keyed by the original texture, so its recoloured copy is reused for later materials
             // within this prefab.
-            var source = new Dictionary<Texture, Texture2D>();
+            var copies = new Dictionary<Texture, Texture2D>();
 
             foreach (var renderer in prefab.GetComponentsInChildren<Renderer>(true))
             {
@@ -122,10 +122,10 @@ namespace BondedCompanion.Prefabs
                     }
 
                     // Each texture is recoloured once, however many materials share it.
-                    if (!source.TryGetValue(texture, out var copy))
+                    if (!copies.TryGetValue(texture, out var copy))
                     {
                         copy = Recoloured(texture, colour);
-                        source[texture] = copy;
+                        copies[texture] = copy;
                     }
 
                     // Each of the bed's materials is copied before the texture is replaced, without
@@ -145,13 +145,13 @@ namespace BondedCompanion.Prefabs
         {
             // Blitting into a temporary render texture makes the pixels readable even when the
             // source texture is not readable on the CPU.
-            var enabled = RenderTexture.GetTemporary(source.width, source.height, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
-            Graphics.Blit(source, enabled);
+            var temporary = RenderTexture.GetTemporary(source.width, source.height, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
+            Graphics.Blit(source, temporary);
 
             // The active render texture is saved here and restored after the read, so other
             // rendering is left as it was.
             var previous = RenderTexture.active;
-            RenderTexture.active = enabled;
+            RenderTexture.active = temporary;
 
             var copy = new Texture2D(source.width, source.height, TextureFormat.RGBA32, true)
             {
@@ -164,7 +164,7 @@ namespace BondedCompanion.Prefabs
             // ReadPixels reads from the active render texture, which is why it was switched above.
             copy.ReadPixels(new Rect(0, 0, source.width, source.height), 0, 0);
             RenderTexture.active = previous;
-            RenderTexture.ReleaseTemporary(enabled);
+            RenderTexture.ReleaseTemporary(temporary);
 
             var pixels = copy.GetPixels32();
             var reference = AverageLightness(pixels);

@@ -445,10 +445,10 @@ namespace BondedCompanion.Riding
 
                 foreach (var hint in Hints)
                 {
-                    var key = hint.Row.transform.GetChild(i).gameObject;
+                    var child = hint.Row.transform.GetChild(i).gameObject;
                     // Setting both minimum and preferred widths pins the width, so it does not
                     // change when the label text changes.
-                    var element = key.GetComponent<LayoutElement>() ?? key.AddComponent<LayoutElement>();
+                    var element = child.GetComponent<LayoutElement>() ?? child.AddComponent<LayoutElement>();
                     element.minWidth = widest;
                     element.preferredWidth = widest;
                 }
