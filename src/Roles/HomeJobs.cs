@@ -372,7 +372,7 @@ internal static class HomeJobs
             var until = CompanionZdo.InjuredUntil(petZdo);
             // The injury end is kept in ticks; 10,000,000 ticks of 100 ns make one second. Only
             // the ZDO's owner writes it.
-            if (until != 0 && petZdo.IsOwner()) CompanionZdo.SetInjuredUntil(petZdo, until - 10000000);
+            if (until != 0 && petZdo.IsOwner()) CompanionZdo.SetInjuredUntil(petZdo, until - TimeSpan.TicksPerSecond);
         }
     }
 

@@ -452,9 +452,9 @@ namespace BondedCompanion.Roles
         {
             // There are two timers: pins refresh every 0.5 s (PinInterval) and everything else
             // once a second; if neither is due, nothing is looked up.
-            bool inPins = Time.time >= _nextPins;
-            bool inCheck = Time.time >= _nextCheck;
-            if (!inPins && !inCheck)
+            bool pinsDue = Time.time >= _nextPins;
+            bool checkDue = Time.time >= _nextCheck;
+            if (!pinsDue && !checkDue)
             {
                 return;
             }
@@ -470,14 +470,14 @@ namespace BondedCompanion.Roles
                 role = PetRole.None;
             }
 
-            if (inPins)
+            if (pinsDue)
             {
                 _nextPins = Time.time + PinInterval;
                 // Passing null still lets UpdatePins show the creatures from ScoutLookout.
                 UpdatePins(role == PetRole.Scout ? pet : null, zdo);
             }
 
-            if (!inCheck)
+            if (!checkDue)
             {
                 return;
             }
@@ -486,19 +486,19 @@ namespace BondedCompanion.Roles
             _nextCheck = Time.time + 1f;
 
             // Each role's effect is on only while its pet is close enough for the role to count.
-            float range = role != PetRole.None ? Vector3.Distance(pet.transform.position, player.transform.position) : float.MaxValue;
-            // With no role the range is float.MaxValue, so every effect is removed; otherwise only
+            float distance = role != PetRole.None ? Vector3.Distance(pet.transform.position, player.transform.position) : float.MaxValue;
+            // With no role the distance is float.MaxValue, so every effect is removed; otherwise only
             // the pet's own role effect can be on, and only within PerkRange, e.g. a hauler 25 m
             // away (limit 20 m) gives no carry bonus.
             foreach ((PetRole effectRole, string name) in EffectNames)
             {
                 SetEffect(player, name.GetStableHashCode(), effectRole,
-                    role == effectRole && range <= PerkRange(role, zdo),
+                    role == effectRole && distance <= PerkRange(role, zdo),
                     stats => SetStats(stats, effectRole, zdo));
             }
 
             // A healer close by heals its owner while they're hurt.
-            if (role == PetRole.Healer && range <= HealerRange(zdo) && player.GetHealth() < player.GetMaxHealth())
+            if (role == PetRole.Healer && distance <= HealerRange(zdo) && player.GetHealth() < player.GetMaxHealth())
             {
                 // Heal runs once per check, so HealerHeal is health per second; e.g. a value of 1
                 // brings a player at 40 of 50 health to full in 10 s.

@@ -63,9 +63,9 @@ namespace BondedCompanion.Roles
                     trophy || Seen.TryGetValue(character, out var s) && s.trophy && Time.time - s.since <= SpottedFor);
                 CombatModes.Alert(character);
 
-                var zdo = character.GetZDOID();
-                now.Add(zdo);
-                anyNew |= before == null || !before.Contains(zdo);
+                var id = character.GetZDOID();
+                now.Add(id);
+                anyNew |= before == null || !before.Contains(id);
             }
 
             // Replacing the set means an enemy that leaves and comes back counts as new again.

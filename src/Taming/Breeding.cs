@@ -163,10 +163,10 @@ namespace BondedCompanion.Taming
 
         private static void Note(ZNetView nview, Vector3 at)
         {
-            ZDO mother = OwnedZdo(nview);
+            ZDO zdo = OwnedZdo(nview);
             // Reads the tag from the egg or young that is about to change. When that is untagged
             // or not owned here, the owner is zero and PassOn writes nothing.
-            _bornTo = mother != null ? mother.GetLong(BornToKey, 0L) : 0L;
+            _bornTo = zdo != null ? zdo.GetLong(BornToKey, 0L) : 0L;
             _bornAt = at;
         }
 
