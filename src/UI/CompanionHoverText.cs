@@ -178,7 +178,7 @@ namespace BondedCompanion.UI
                 tameable.m_lastPetTime = Time.time;
                 Petting.OnPetted(tameable, user);
                 tameable.m_petEffect.Create(tameable.transform.position, tameable.transform.rotation);
-                ((Character) user).Message(MessageHud.MessageType.Center,
+                user.Message(MessageHud.MessageType.Center,
                     tameable.GetHoverName() + " " + Localization.instance.Localize(tameable.m_tameText));
             }
 

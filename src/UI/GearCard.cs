@@ -252,7 +252,7 @@ namespace BondedCompanion.UI
             return !Care.Bond.PerksUnlocked(zdo)
                 ? "<color=" + ScreenParts.Hex(ScreenParts.Prompt) + ">"
                     + Localization.instance.Localize("$bondedcompanion_screen_perks_locked",
-                        1.ToString(CultureInfo.InvariantCulture)) + "</color>\n"
+                        Care.Bond.PerksLevel.ToString(CultureInfo.InvariantCulture)) + "</color>\n"
                 : "";
         }
 

@@ -556,9 +556,9 @@ internal static class PetScreen
         CreateStats(_panel.transform);
 
         // The gear row: one card per slot.
-        GameObject gear = ScreenParts.Group(_panel.transform, "Gear", forceChildren: false, spacing: Gap, clip: false);
+        GameObject gear = ScreenParts.Group(_panel.transform, "Gear", vertical: false, spacing: Gap, boxed: false);
         gear.GetComponent<HorizontalLayoutGroup>().childForceExpandWidth = true;
-        ScreenParts.Size(gear, height: 296f);
+        ScreenParts.Size(gear, height: GearCard.CardHeight);
         foreach (GearSlot slot in PetGear.Slots)
         {
             // Each foreach pass has its own slot variable, so each card's callback takes off its
@@ -573,7 +573,7 @@ internal static class PetScreen
         spacer.transform.SetParent(_panel.transform, false);
         ScreenParts.Size(spacer, flexibleHeight: 1f);
 
-        GameObject row = ScreenParts.Group(_panel.transform, "Buttons", forceChildren: false, spacing: 12f, clip: false);
+        GameObject row = ScreenParts.Group(_panel.transform, "Buttons", vertical: false, spacing: 12f, boxed: false);
         row.GetComponent<HorizontalLayoutGroup>().childForceExpandWidth = true;
         ScreenParts.Size(row, height: 40f);
         _rename = ScreenParts.Button(row.transform, "$hud_rename", Rename, height: 38f);
@@ -595,7 +595,7 @@ internal static class PetScreen
     /// </summary>
     private static void CreateStats(Transform parent)
     {
-        GameObject row = ScreenParts.Group(parent, "Stats", forceChildren: false, spacing: Gap, clip: false);
+        GameObject row = ScreenParts.Group(parent, "Stats", vertical: false, spacing: Gap, boxed: false);
         ScreenParts.Size(row, height: StatsHeight);
         row.GetComponent<HorizontalLayoutGroup>().childAlignment = TextAnchor.UpperLeft;
 
@@ -633,7 +633,7 @@ internal static class PetScreen
             TextAnchor.MiddleLeft, true);
         ScreenParts.Size(heading.gameObject, height: 24f);
 
-        GameObject now = ScreenParts.Group(panel.transform, "CareBars", forceChildren: false, spacing: Gap, clip: false);
+        GameObject now = ScreenParts.Group(panel.transform, "CareBars", vertical: false, spacing: Gap, boxed: false);
         now.GetComponent<HorizontalLayoutGroup>().childForceExpandWidth = true;
         ScreenParts.Size(now, height: 26f);
         _fed = new ScreenParts.Bar(now.transform, ScreenParts.FedColour, 26f, 14);
@@ -645,7 +645,7 @@ internal static class PetScreen
             ScreenParts.Size(child.gameObject, CareColumn, 26f);
         }
 
-        GameObject diet = ScreenParts.Group(panel.transform, "Diet", forceChildren: false, spacing: Gap, clip: false);
+        GameObject diet = ScreenParts.Group(panel.transform, "Diet", vertical: false, spacing: Gap, boxed: false);
         diet.GetComponent<HorizontalLayoutGroup>().childForceExpandWidth = true;
         ScreenParts.Size(diet, height: 62f);
         for (int tier = 1; tier <= 3; tier++)
@@ -654,16 +654,16 @@ internal static class PetScreen
             ScreenParts.Size(column, CareColumn, height: 62f);
 
             // The heading: the tier's name, and its reward on the right.
-            GameObject heading2 = ScreenParts.Group(column.transform, "Heading", forceChildren: false, spacing: 6f, clip: false);
-            ScreenParts.Size(heading2, height: 18f);
-            Text name = ScreenParts.Label(heading2.transform, "", 15, ScreenParts.Dim, TextAnchor.MiddleLeft, true);
+            GameObject headingRow = ScreenParts.Group(column.transform, "Heading", vertical: false, spacing: 6f, boxed: false);
+            ScreenParts.Size(headingRow, height: 18f);
+            Text name = ScreenParts.Label(headingRow.transform, "", 15, ScreenParts.Dim, TextAnchor.MiddleLeft, true);
             name.horizontalOverflow = HorizontalWrapMode.Wrap;
             ScreenParts.Size(name.gameObject, flexibleWidth: 1f);
-            Text effect = ScreenParts.Label(heading2.transform, "", 13, ScreenParts.Dim, TextAnchor.MiddleRight, false);
+            Text effect = ScreenParts.Label(headingRow.transform, "", 13, ScreenParts.Dim, TextAnchor.MiddleRight, false);
             effect.horizontalOverflow = HorizontalWrapMode.Wrap;
             ScreenParts.Size(effect.gameObject, 130f);
 
-            GameObject foods = ScreenParts.Group(column.transform, "Foods", forceChildren: false, spacing: 3f, clip: false);
+            GameObject foods = ScreenParts.Group(column.transform, "Foods", vertical: false, spacing: 3f, boxed: false);
             ScreenParts.Size(foods, height: FoodSize);
             // Always FoodsPerTier icons, which ShowDiet depends on when it indexes up to that
             // count.

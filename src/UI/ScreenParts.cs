@@ -56,13 +56,13 @@ namespace BondedCompanion.UI
             return label;
         }
 
-        /// <summary>A layout group container; <paramref name="forceChildren"/> stacks, otherwise lays out on the row.</summary>
-        public static GameObject Group(Transform parent, string name, bool forceChildren = true, float spacing = 0f,
-            bool clip = true, int inset = 0)
+        /// <summary>A layout group container; <paramref name="vertical"/> stacks, otherwise lays out on the row.</summary>
+        public static GameObject Group(Transform parent, string name, bool vertical = true, float spacing = 0f,
+            bool boxed = true, int inset = 0)
         {
             GameObject go = new GameObject(name, typeof(RectTransform));
             go.transform.SetParent(parent, false);
-            if (clip)
+            if (boxed)
             {
                 Image background = go.AddComponent<Image>();
                 background.color = ScreenParts.Box;
@@ -71,16 +71,16 @@ namespace BondedCompanion.UI
 
             // The group sizes its children. A vertical stack also stretches every child to full
             // width, while a row keeps each child's preferred width and centres it vertically.
-            HorizontalOrVerticalLayoutGroup layout = forceChildren
+            HorizontalOrVerticalLayoutGroup layout = vertical
                 ? (HorizontalOrVerticalLayoutGroup)go.AddComponent<VerticalLayoutGroup>()
                 : go.AddComponent<HorizontalLayoutGroup>();
             layout.spacing = spacing;
             layout.padding = new RectOffset(inset, inset, inset, inset);
             layout.childControlWidth = true;
             layout.childControlHeight = true;
-            layout.childForceExpandWidth = forceChildren;
+            layout.childForceExpandWidth = vertical;
             layout.childForceExpandHeight = false;
-            layout.childAlignment = forceChildren ? TextAnchor.UpperLeft : TextAnchor.MiddleLeft;
+            layout.childAlignment = vertical ? TextAnchor.UpperLeft : TextAnchor.MiddleLeft;
             return go;
         }
 
@@ -488,10 +488,10 @@ namespace BondedCompanion.UI
 
                 // The popup's parent is the panel, and all positions are worked out in its local
                 // space.
-                RectTransform mapRect = (RectTransform)_box.parent;
+                RectTransform panelRect = (RectTransform)_box.parent;
 
                 // A Screen Space - Overlay canvas takes no camera; other render modes need it.
-                Canvas canvas = mapRect.GetComponentInParent<Canvas>();
+                Canvas canvas = panelRect.GetComponentInParent<Canvas>();
                 Camera cam = canvas == null || canvas.rootCanvas.renderMode == RenderMode.ScreenSpaceOverlay
                     ? null
                     : canvas.rootCanvas.worldCamera;
@@ -511,7 +511,7 @@ namespace BondedCompanion.UI
 
                 // If the pointer cannot be mapped into the panel's space, the popup hides as if
                 // nothing were hovered.
-                if (hovered == null || !RectTransformUtility.ScreenPointToLocalPointInRectangle(mapRect, mouse, cam,
+                if (hovered == null || !RectTransformUtility.ScreenPointToLocalPointInRectangle(panelRect, mouse, cam,
                     out Vector2 local))
                 {
                     Hide();
@@ -529,18 +529,18 @@ namespace BondedCompanion.UI
                 // The layout is rebuilt now, so the size read below reflects the new text and not
                 // last frame's.
                 LayoutRebuilder.ForceRebuildLayoutImmediate(_box);
-                Rect map = mapRect.rect;
+                Rect panelArea = panelRect.rect;
                 Vector2 size = _box.rect.size;
                 // The popup sits 18 units right of and below the pointer, pulled back to keep a
                 // 6-unit margin inside the panel. With the panel's right edge at 400 and a
                 // 300-wide box, a pointer at x 150 gives min(168, 94) = 94. The y line does the
                 // same for the bottom edge, since the pivot is at the top.
-                float x = Mathf.Min(local.x + 18f, map.xMax - size.x - 6f);
-                float y = Mathf.Max(local.y - 18f, map.yMin + size.y + 6f);
+                float x = Mathf.Min(local.x + 18f, panelArea.xMax - size.x - 6f);
+                float y = Mathf.Max(local.y - 18f, panelArea.yMin + size.y + 6f);
                 // Anchoring at the panel's pivot puts anchoredPosition in the same pivot-relative
                 // space as the local pointer point.
-                _box.anchorMin = mapRect.pivot;
-                _box.anchorMax = mapRect.pivot;
+                _box.anchorMin = panelRect.pivot;
+                _box.anchorMax = panelRect.pivot;
                 _box.anchoredPosition = new Vector2(x, y);
             }
         }
